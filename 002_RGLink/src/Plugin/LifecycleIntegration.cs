@@ -199,7 +199,7 @@ public sealed class LifecycleIntegration : IDisposable
             if (!_rhinoPathsBeforeSave.TryGetValue(document.RuntimeSerialNumber, out var previous)) return;
             _rhinoPathsBeforeSave.Remove(document.RuntimeSerialNumber);
             if (string.IsNullOrWhiteSpace(previous) || string.IsNullOrWhiteSpace(e.FileName) || PathResolver.Equal(previous, e.FileName)) return;
-            if (!EmbeddedMetadata.TryReadProject(document, out var project) || project!.State != PairState.Pending) return;
+            if (!EmbeddedMetadata.TryReadProject(document, out var project) || project!.State != PairState.Inherited) return;
             RhinoApp.WriteLine("[RGLink] Rhino Save As inherited the links as pending; confirm each reassignment explicitly.");
         });
     }

@@ -515,7 +515,7 @@ namespace RGLink.Plugin
             => project with
         {
             RhinoPath = Path.GetFullPath(rhinoPath),
-            State = PairState.Valid,
+            State = PairState.Linked,
             ModifiedUtc = DateTimeOffset.UtcNow,
         };
 

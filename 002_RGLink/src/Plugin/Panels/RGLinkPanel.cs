@@ -6,8 +6,6 @@ using System.Runtime.InteropServices;
 using Eto.Drawing;
 using Eto.Forms;
 using Grasshopper;
-using Grasshopper.GUI;
-using Grasshopper.GUI.Canvas;
 using RGLink.Core;
 using Rhino;
 using Rhino.Commands;
@@ -241,7 +239,7 @@ public sealed class RGLinkPanel : Panel
             // open."
             _status.Text = record.State switch
             {
-                PairState.Broken => $"Inherited Project Link — {rows.Count} definition(s). Relink copies to create an independent project.",
+                PairState.Inherited => $"Inherited Project Link — {rows.Count} definition(s). Relink copies to create an independent project.",
                 _ when missing > 0 => $"Connected — {missing} missing, {open} open. Other links remain operational.",
                 _ when open > 0 => $"Connected — {open} of {rows.Count} definition(s) open.",
                 _ => "Connected"
