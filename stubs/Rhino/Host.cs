@@ -19,12 +19,12 @@ public static class Host
 
     public static int Main(string[] args)
     {
-        if (args.Length != 1)
+        if (args.Length == 0)
         {
-            Console.Error.WriteLine("Usage: Rhino <path of the plug-in .dll>");
+            Console.Error.WriteLine("Usage: Rhino <path of the plug-in .dll> [models to open before it loads]");
             return 2;
         }
-        if (Start(args[0]) is null) return 1;
+        if (Start(args[0], args[1..]) is null) return 1;
         while (Console.In.ReadLine() is { } line && !line.Trim().TrimStart('_', '-').Equals("Exit", StringComparison.OrdinalIgnoreCase))
         {
             if (line.Trim().Length == 0) continue;
@@ -36,11 +36,11 @@ public static class Host
     }
 
     /// <summary>
-    /// Starts afresh with one untitled document and no Grasshopper, then loads the plug-in the way
-    /// Rhino does: its PlugIn class and Command classes are found, and OnLoad is called. Null when
-    /// the load fails, after its message is printed.
+    /// Starts afresh with one untitled document, the given models and no Grasshopper, then loads the plug-in the way
+    /// Rhino does: its PlugIn class and Command classes are found, OnLoad is called, and Rhino idles.
+    /// Null when the load fails, after its message is printed.
     /// </summary>
-    public static PlugIn? Start(string plugInPath)
+    public static PlugIn? Start(string plugInPath, params string[] models)
     {
         if (Application.Instance is null) _ = new Application(new StandInPlatform());
         RhinoDoc.CloseAll();
@@ -49,6 +49,7 @@ public static class Host
         RhinoApp.Commands.Clear();
         RegisterHostCommands();
         RhinoDoc.New();
+        foreach (var model in models) RhinoDoc.Open(model, out _);
         var assembly = Assembly.LoadFrom(Path.GetFullPath(plugInPath));
         var plugIn = (PlugIn)Activator.CreateInstance(assembly.GetTypes().Single(type => type.IsSubclassOf(typeof(PlugIn))))!;
         foreach (var type in assembly.GetTypes().Where(type => type.IsSubclassOf(typeof(Command)) && !type.IsAbstract))
@@ -62,21 +63,31 @@ public static class Host
             RhinoApp.WriteLine($"Unable to load {Path.GetFileName(plugInPath)}: {errorMessage}");
             return null;
         }
-        return _plugIn = plugIn;
+        _plugIn = plugIn;
+        Idle();
+        return plugIn;
     }
 
     /// <summary>Runs one command line, then lets Rhino idle a few times as it does while it waits.</summary>
     public static void Execute(string line)
     {
         RhinoApp.RunScript(line, false);
+        Idle();
+    }
+
+    static void Idle()
+    {
         for (var turn = 0; turn < 3; turn++) RhinoApp.RaiseIdle();
         PanelScreen.PrintIfChanged();
     }
 
+    /// <summary>Shuts the plug-in down and closes every document, as Rhino does on exit.</summary>
     public static void Shutdown()
     {
         _plugIn?.Shutdown();
         _plugIn = null;
+        RhinoDoc.CloseAll();
+        Instances.DocumentServer = null!;
     }
 
     static void RegisterHostCommands()

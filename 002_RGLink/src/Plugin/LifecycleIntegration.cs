@@ -129,10 +129,10 @@ public sealed class LifecycleIntegration : IDisposable
             EnsureGrasshopperHooks();
             var server = Instances.DocumentServer;
             var index = server.IndexOf(path);
-            if (index >= 0)
+            if (index >= 0 && RGLinkSettings.PreventDuplicates)
             {
-                // Repeated Open Both actions must be idempotent even if the
-                // exact same endpoint was left in a background tab.
+                // While duplicates are prevented, repeated Open Both actions are
+                // idempotent even if the exact same endpoint was left in a background tab.
                 if (RGLinkSettings.FocusCounterpart) server.PromoteDocument(server[index]);
                 RGLinkLog.Write("Grasshopper endpoint already open: " + path);
                 return true;
@@ -205,10 +205,10 @@ public sealed class LifecycleIntegration : IDisposable
     }
 
     private void GrasshopperDocumentAdded(GH_DocumentServer sender, GH_Document document) => Safe("Grasshopper document added", () =>
-        ObserveGrasshopperDocument(document, autoOpen: true));
+        { ObserveGrasshopperDocument(document, autoOpen: true); LinkService.Instance.NotifyStateChanged(); });
 
     private void GrasshopperDocumentRemoved(GH_DocumentServer sender, GH_Document document) => Safe("Grasshopper document removed", () =>
-        UnobserveGrasshopperDocument(document));
+        { UnobserveGrasshopperDocument(document); LinkService.Instance.NotifyStateChanged(); });
 
     private void ObserveGrasshopperDocument(GH_Document document, bool autoOpen)
     {
@@ -248,7 +248,11 @@ public sealed class LifecycleIntegration : IDisposable
         {
             var target = LinkService.ResolveGrasshopperPath(document.Path, endpoint);
             if (target is not null) OpenGrasshopper(target);
-            else RGLinkLog.Write($"Auto-open skipped missing endpoint {endpoint.EndpointId}: {endpoint.GrasshopperPath}");
+            else
+            {
+                RGLinkLog.Write($"Auto-open skipped missing endpoint {endpoint.EndpointId}: {endpoint.GrasshopperPath}");
+                if (RGLinkSettings.BrokenLinkWarnings) RhinoApp.WriteLine($"[RGLink] Linked Grasshopper definition is missing: {endpoint.GrasshopperPath}");
+            }
         }
     }
 
@@ -258,6 +262,7 @@ public sealed class LifecycleIntegration : IDisposable
         var target = LinkService.ResolveRhinoPath(document.FilePath, reference);
         // Skipping already-open targets avoids registering a guard expectation that no open event
         // would consume.
+        if (target is null && RGLinkSettings.BrokenLinkWarnings) RhinoApp.WriteLine($"[RGLink] Linked Rhino model is missing: {reference.RhinoPath}");
         if (target is null || IsRhinoOpen(target)) return;
         _openGuard.Expect(target);
         var opened = RhinoDoc.Open(target, out var alreadyOpen);
