@@ -176,6 +176,12 @@ public sealed class JobTests : HostTest
         Assert.Equal(model, RhinoDoc.ActiveDoc!.Path);
         Assert.Single(RhinoDoc.OpenDocuments());
         Assert.Equal(1, OpenCount(definitions[0]));
+
+        Run("SaveAs " + PathOf("copy.3dm"));
+        Run("GrasshopperClose");
+        Run("RGLinkOpen", "1");
+        Assert.Equal(1, OpenCount(definitions[0]));
+        Assert.Equal(PathOf("copy.3dm"), RhinoDoc.OpenDocuments().Single().Path);
     }
 
     [Fact]
@@ -227,5 +233,23 @@ public sealed class JobTests : HostTest
         var log = File.ReadAllText(Path.Combine(DataHome, "RGLink", "RGLink.log"));
         Assert.Contains("Migrated legacy Rhino metadata to schema 3: " + model, log);
         Assert.Contains("Migrated legacy Grasshopper metadata to schema 3: " + definition, log);
+    }
+
+    [Fact]
+    public void WebsiteLink_OpensTheAuthorsSiteInTheBrowser()
+    {
+        var browser = PathOf("xdg-open");
+        File.WriteAllText(browser, $"#!/bin/sh\nprintf %s \"$1\" > '{browser}.txt' && mv '{browser}.txt' '{PathOf("opened.txt")}'\n");
+        File.SetUnixFileMode(browser, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", Folder + ":" + path);
+        try
+        {
+            Run("RGLinkPanel");
+            Run("PanelClick author-site.example ↗");
+            for (var wait = 0; wait < 100 && !File.Exists(PathOf("opened.txt")); wait++) Thread.Sleep(50);
+            Assert.Equal("https://www.author-site.example", File.ReadAllText(PathOf("opened.txt")));
+        }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
     }
 }
