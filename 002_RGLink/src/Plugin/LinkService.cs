@@ -209,7 +209,7 @@ namespace RGLink.Plugin
             {
                 EnsureSaved(document);
                 if (!EmbeddedMetadata.TryReadProject(document, out var currentProject)) throw new InvalidOperationException("The Rhino project has no RGLink metadata.");
-                // Promoting refreshes the stored model path and marks the project valid, so a
+                // Promoting refreshes the stored model path and marks the project linked, so a
                 // moved model records its new location.
                 var project = PromoteProject(currentProject, document.Path);
                 var previous = project.GetEndpoint(endpointId);

@@ -234,7 +234,7 @@ public sealed class RGLinkPanel : Panel
             var rows = record.Endpoints.Select(endpoint => CreateRow(document.Path, endpoint)).ToList();
             var missing = rows.Count(row => row.Status == EndpointDisplayStatus.Missing);
             var open = rows.Count(row => row.Status == EndpointDisplayStatus.Open);
-            // Broken takes precedence over the counts; otherwise missing definitions are reported
+            // Inherited takes precedence over the counts; otherwise missing definitions are reported
             // before open ones. Example: 3 rows, 1 missing, 1 open gives "Connected — 1 missing, 1
             // open."
             _status.Text = record.State switch
