@@ -260,9 +260,9 @@ public sealed class LifecycleIntegration : IDisposable
     {
         if (!RGLinkSettings.AutoOpen || !EmbeddedMetadata.TryReadReference(document, out var reference) || reference!.State != PairState.Linked) return;
         var target = LinkService.ResolveRhinoPath(document.FilePath, reference);
+        if (target is null && RGLinkSettings.BrokenLinkWarnings) RhinoApp.WriteLine($"[RGLink] Linked Rhino model is missing: {reference.RhinoPath}");
         // Skipping already-open targets avoids registering a guard expectation that no open event
         // would consume.
-        if (target is null && RGLinkSettings.BrokenLinkWarnings) RhinoApp.WriteLine($"[RGLink] Linked Rhino model is missing: {reference.RhinoPath}");
         if (target is null || IsRhinoOpen(target)) return;
         _openGuard.Expect(target);
         var opened = RhinoDoc.Open(target, out var alreadyOpen);
