@@ -43,8 +43,7 @@ public static class Host
     public static PlugIn? Start(string plugInPath, params string[] models)
     {
         if (Application.Instance is null) _ = new Application(new StandInPlatform());
-        RhinoDoc.CloseAll();
-        Instances.DocumentServer = null!;
+        Shutdown();
         Panels.Reset();
         RhinoApp.Commands.Clear();
         RegisterHostCommands();
