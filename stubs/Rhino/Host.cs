@@ -99,7 +99,12 @@ public static class Host
         };
         commands["Save"] = () => RhinoDoc.ActiveDoc!.Save(RhinoDoc.ActiveDoc.Path.Length > 0 ? RhinoDoc.ActiveDoc.Path : Ask("File to save"));
         commands["SaveAs"] = () => RhinoDoc.ActiveDoc!.Save(Ask("File to save"));
-        commands["Close"] = () => RhinoDoc.ActiveDoc!.Close();
+        commands["Close"] = () =>
+        {
+            // As in Rhino, closing the last model leaves a new untitled one.
+            RhinoDoc.ActiveDoc!.Close();
+            if (RhinoDoc.ActiveDoc is null) RhinoDoc.New();
+        };
         commands["Grasshopper"] = StartGrasshopper;
         commands["GrasshopperNew"] = () =>
         {

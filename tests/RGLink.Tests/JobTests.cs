@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using Grasshopper;
 using Grasshopper.Kernel;
 using RGLink.Core;
@@ -170,18 +171,18 @@ public sealed class JobTests : HostTest
     [Fact]
     public void ReverseOpen_OpensTheModelOnceWithNoLoopBack()
     {
-        var (model, definitions) = Linked("one.gh");
+        var (model, definitions) = Linked("one.gh", "two.gh");
         Run("Close");
-        Run("GrasshopperOpen " + definitions[0]);
+        Assert.DoesNotContain("[RGLink] Lifecycle", Run("GrasshopperOpen " + definitions[1]));
         Assert.Equal(model, RhinoDoc.ActiveDoc!.Path);
-        Assert.Single(RhinoDoc.OpenDocuments());
-        Assert.Equal(1, OpenCount(definitions[0]));
+        Assert.Single(RhinoDoc.OpenDocuments(), document => document.Path == model);
+        Assert.All(definitions, definition => Assert.Equal(1, OpenCount(definition)));
 
         Run("SaveAs " + PathOf("copy.3dm"));
         Run("GrasshopperClose");
         Run("RGLinkOpen", "1");
         Assert.Equal(1, OpenCount(definitions[0]));
-        Assert.Equal(PathOf("copy.3dm"), RhinoDoc.OpenDocuments().Single().Path);
+        Assert.Equal(["", PathOf("copy.3dm")], RhinoDoc.OpenDocuments().Select(document => document.Path));
     }
 
     [Fact]
@@ -238,18 +239,26 @@ public sealed class JobTests : HostTest
     [Fact]
     public void WebsiteLink_OpensTheAuthorsSiteInTheBrowser()
     {
-        var browser = PathOf("xdg-open");
-        File.WriteAllText(browser, $"#!/bin/sh\nprintf %s \"$1\" > '{browser}.txt' && mv '{browser}.txt' '{PathOf("opened.txt")}'\n");
-        File.SetUnixFileMode(browser, UnixFileMode.UserRead | UnixFileMode.UserExecute);
-        var path = Environment.GetEnvironmentVariable("PATH");
-        Environment.SetEnvironmentVariable("PATH", Folder + ":" + path);
+        // The browser is the repository's stand-in alone; what it prints goes to a file in place of standard output.
+        var (path, printed, standardOutput) = (Environment.GetEnvironmentVariable("PATH"), PathOf("printed.txt"), dup(1));
+        Environment.SetEnvironmentVariable("PATH", Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/bin")));
+        using (var file = File.Create(printed)) dup2(file.SafeFileHandle.DangerousGetHandle().ToInt32(), 1);
         try
         {
             Run("RGLinkPanel");
-            Run("PanelClick author-site.example ↗");
-            for (var wait = 0; wait < 100 && !File.Exists(PathOf("opened.txt")); wait++) Thread.Sleep(50);
-            Assert.Equal("https://www.author-site.example", File.ReadAllText(PathOf("opened.txt")));
+            Assert.DoesNotContain("failed", Run("PanelClick author-site.example ↗"));
+            for (var wait = 0; wait < 100 && File.ReadAllText(printed).Length == 0; wait++) Thread.Sleep(50);
         }
-        finally { Environment.SetEnvironmentVariable("PATH", path); }
+        finally
+        {
+            dup2(standardOutput, 1);
+            close(standardOutput);
+            Environment.SetEnvironmentVariable("PATH", path);
+        }
+        Assert.Equal("https://www.author-site.example\n", File.ReadAllText(printed));
     }
+
+    [DllImport("libc")] static extern int dup(int descriptor);
+    [DllImport("libc")] static extern int dup2(int descriptor, int target);
+    [DllImport("libc")] static extern int close(int descriptor);
 }
