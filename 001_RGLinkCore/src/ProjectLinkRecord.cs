@@ -106,10 +106,10 @@ public sealed record ProjectLinkRecord(
 
     /// <summary>
     /// Paths resolve from the relative form, so links survive moving the model and definitions
-    /// together.
+    /// together; without an owner path (an unsaved model) the stored absolute path is used.
     /// </summary>
     public IReadOnlyList<ResolvedGrasshopperEndpoint> ResolveEndpoints(string? rhinoOwnerPath)
-        => Endpoints.Select(endpoint => new ResolvedGrasshopperEndpoint(endpoint.EndpointId, PathResolver.Resolve(rhinoOwnerPath, endpoint.GrasshopperRelativePath), endpoint.DisplayName, endpoint.State)).ToArray();
+        => Endpoints.Select(endpoint => new ResolvedGrasshopperEndpoint(endpoint.EndpointId, string.IsNullOrWhiteSpace(rhinoOwnerPath) ? endpoint.GrasshopperPath : PathResolver.Resolve(rhinoOwnerPath, endpoint.GrasshopperRelativePath), endpoint.DisplayName, endpoint.State)).ToArray();
 
     /// <summary>
     /// Missing and inherited endpoints are skipped; only confirmed links open automatically.
@@ -117,7 +117,7 @@ public sealed record ProjectLinkRecord(
     public IReadOnlyList<ResolvedGrasshopperEndpoint> GetAutoOpenEndpoints(string? rhinoOwnerPath)
         => Endpoints
             .Where(endpoint => endpoint.AutoOpen && endpoint.State == PairState.Linked)
-            .Select(endpoint => new ResolvedGrasshopperEndpoint(endpoint.EndpointId, PathResolver.Resolve(rhinoOwnerPath, endpoint.GrasshopperRelativePath), endpoint.DisplayName, endpoint.State))
+            .Select(endpoint => new ResolvedGrasshopperEndpoint(endpoint.EndpointId, string.IsNullOrWhiteSpace(rhinoOwnerPath) ? endpoint.GrasshopperPath : PathResolver.Resolve(rhinoOwnerPath, endpoint.GrasshopperRelativePath), endpoint.DisplayName, endpoint.State))
             .ToArray();
 
     /// <summary>

@@ -100,8 +100,10 @@ namespace Rhino.UI
             PanelScreen.Show(panel);
         }
 
+        /// <summary>Disposes the created panels, as Rhino does when it closes.</summary>
         internal static void Reset()
         {
+            foreach (var panel in Created.Values) panel.Dispose();
             Registered.Clear();
             Created.Clear();
             PanelScreen.Show(null);

@@ -31,6 +31,9 @@ public sealed class RuleTests : HostTest
         Assert.Equal(Path.Combine("..", "p", "defs", "one.gh"), copy.Endpoints[0].GrasshopperRelativePath);
         Assert.Empty(copy.GetAutoOpenEndpoints("/q/copy.3dm"));
         Assert.Equal("/p/defs/one.gh", record.GetAutoOpenEndpoints("/p/model.3dm").Single().ResolvedPath);
+        // An unsaved model has no owner path: the stored absolute path is used.
+        Assert.Equal("/p/defs/one.gh", record.GetAutoOpenEndpoints(null).Single().ResolvedPath);
+        Assert.Equal("/p/defs/one.gh", record.ResolveEndpoints(null).Single().ResolvedPath);
 
         var reference = record.CreateReference(record.Endpoints[0].EndpointId).ForGrasshopperSaveAs("/p/copy.gh");
         Assert.Equal(PairState.Inherited, reference.State);

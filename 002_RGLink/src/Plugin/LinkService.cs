@@ -234,10 +234,13 @@ namespace RGLink.Plugin
                 _cache.Upsert(nextProject);
                 if (conflict is not null) RemoveEndpointFromOpenFormerOwner(conflict);
                 // The old definition loses its reference only when the path truly changed;
-                // relinking to the same file would otherwise erase the reference just written.
+                // relinking to the same file would otherwise erase the reference just written. The
+                // new link already stands, so a failure to clear the old file is reported without
+                // failing the relink.
                 if (!PathResolver.Equal(previous.GrasshopperPath,
                         path))
-                    ClearGrasshopperReference(project.ProjectId, endpointId, document.Path, previous);
+                    try { ClearGrasshopperReference(project.ProjectId, endpointId, document.Path, previous); }
+                    catch (Exception exception) { ReportFailure("Could not clear the previous definition's link", exception); }
                 RGLinkLog.Write($"Relinked endpoint {endpointId} in project {project.ProjectId}: {path}");
                 NotifyStateChanged();
                 return true;

@@ -195,6 +195,15 @@ public sealed class RGLinkPanel : Panel
         Application.Instance.AsyncInvoke(RefreshState);
     }
 
+    /// <summary>
+    /// The service outlives the panel, so a disposed panel stops listening to it.
+    /// </summary>
+    protected override void Dispose(bool disposing)
+    {
+        if (disposing) LinkService.Instance.StateChanged -= LinkStateChanged;
+        base.Dispose(disposing);
+    }
+
     public void RefreshState()
     {
         // Suppresses the per-row auto-open handler while the list and checkbox are rebuilt, so
