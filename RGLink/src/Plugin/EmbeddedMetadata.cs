@@ -13,10 +13,10 @@ public static class EmbeddedMetadata
     /// </summary>
     public static bool TryReadProject(RhinoDoc document, out ProjectLinkRecord? record)
     {
-        if (ProjectLinkRecord.TryDeserialize(document.Strings.GetValue("RGLink.ProjectLinkRecord"), out record)) return true;
+        if (ProjectLinkRecord.TryDeserialize(document.Strings.GetValue(ProjectLinkRecord.MetadataKey), out record)) return true;
         // With neither key readable, this returns false and the out record is whatever the failed
         // v3 deserialize left.
-        if (!PairRecord.TryDeserialize(document.Strings.GetValue("RGLink.PairRecord"), out var legacy)) return false;
+        if (!PairRecord.TryDeserialize(document.Strings.GetValue(PairRecord.MetadataKey), out var legacy)) return false;
         record = ProjectLinkRecord.FromLegacy(legacy!);
         WriteProject(document, record);
         RGLinkLog.Write($"Migrated legacy Rhino metadata to schema 3: {document.Path}");
@@ -29,8 +29,8 @@ public static class EmbeddedMetadata
     /// </summary>
     public static void WriteProject(RhinoDoc document, ProjectLinkRecord record)
     {
-        document.Strings.SetString("RGLink.ProjectLinkRecord", record.Serialize());
-        document.Strings.Delete("RGLink.PairRecord");
+        document.Strings.SetString(ProjectLinkRecord.MetadataKey, record.Serialize());
+        document.Strings.Delete(PairRecord.MetadataKey);
         document.Modified = true;
     }
 
@@ -40,8 +40,8 @@ public static class EmbeddedMetadata
     /// </summary>
     public static void DeleteProject(RhinoDoc document)
     {
-        document.Strings.Delete("RGLink.ProjectLinkRecord");
-        document.Strings.Delete("RGLink.PairRecord");
+        document.Strings.Delete(ProjectLinkRecord.MetadataKey);
+        document.Strings.Delete(PairRecord.MetadataKey);
         document.Modified = true;
     }
 
@@ -51,8 +51,8 @@ public static class EmbeddedMetadata
     /// </summary>
     public static bool TryReadReference(GH_Document document, out GrasshopperLinkReference? reference)
     {
-        if (GrasshopperLinkReference.TryDeserialize(document.ValueTable.GetValue("RGLink.GrasshopperLinkReference", string.Empty), out reference)) return true;
-        if (!PairRecord.TryDeserialize(document.ValueTable.GetValue("RGLink.PairRecord", string.Empty), out var legacy)) return false;
+        if (GrasshopperLinkReference.TryDeserialize(document.ValueTable.GetValue(GrasshopperLinkReference.MetadataKey, string.Empty), out reference)) return true;
+        if (!PairRecord.TryDeserialize(document.ValueTable.GetValue(PairRecord.MetadataKey, string.Empty), out var legacy)) return false;
         reference = GrasshopperLinkReference.FromLegacy(legacy!);
         WriteReference(document, reference);
         RGLinkLog.Write($"Migrated legacy Grasshopper metadata to schema 3: {document.FilePath}");
@@ -61,15 +61,15 @@ public static class EmbeddedMetadata
 
     public static void WriteReference(GH_Document document, GrasshopperLinkReference reference)
     {
-        document.ValueTable.SetValue("RGLink.GrasshopperLinkReference", reference.Serialize());
-        document.ValueTable.DeleteValue("RGLink.PairRecord");
+        document.ValueTable.SetValue(GrasshopperLinkReference.MetadataKey, reference.Serialize());
+        document.ValueTable.DeleteValue(PairRecord.MetadataKey);
         document.IsModified = true;
     }
 
     public static void DeleteReference(GH_Document document)
     {
-        document.ValueTable.DeleteValue("RGLink.GrasshopperLinkReference");
-        document.ValueTable.DeleteValue("RGLink.PairRecord");
+        document.ValueTable.DeleteValue(GrasshopperLinkReference.MetadataKey);
+        document.ValueTable.DeleteValue(PairRecord.MetadataKey);
         document.IsModified = true;
     }
 
@@ -90,13 +90,13 @@ public static class EmbeddedMetadata
         // An unsaved Grasshopper document has no path, so the relative Grasshopper path is left
         // empty rather than computed against nothing.
         var current = document.FilePath;
-        record = new PairRecord(reference!.EndpointId, 2, reference.RhinoPath, current, reference.RhinoRelativePath,
+        record = new PairRecord(reference!.EndpointId, PairRecord.CurrentSchema, reference.RhinoPath, current, reference.RhinoRelativePath,
             string.IsNullOrWhiteSpace(current) ? string.Empty : PathResolver.Relative(reference.RhinoPath, current), reference.CreatedUtc, reference.ModifiedUtc, reference.State);
         return true;
     }
 
     private static PairRecord ToLegacy(ProjectLinkRecord project, GrasshopperEndpointRecord endpoint) =>
-        new(endpoint.EndpointId, 2, project.RhinoPath, endpoint.GrasshopperPath,
+        new(endpoint.EndpointId, PairRecord.CurrentSchema, project.RhinoPath, endpoint.GrasshopperPath,
             PathResolver.Relative(endpoint.GrasshopperPath, project.RhinoPath), endpoint.GrasshopperRelativePath,
             endpoint.CreatedUtc, endpoint.ModifiedUtc, endpoint.State);
 }
