@@ -178,14 +178,14 @@ public sealed class LifecycleIntegration : IDisposable
         if (string.IsNullOrWhiteSpace(current) || string.IsNullOrWhiteSpace(e.FileName) || PathResolver.Equal(current, e.FileName)) return;
 
         // Rhino's saved header contains this pre-save metadata, so the new
-        // file deterministically becomes pending and cannot block on Grasshopper.
+        // file deterministically becomes Inherited and cannot block on Grasshopper.
         if (!EmbeddedMetadata.TryReadProject(document, out var project) || project!.State != PairState.Linked) return;
-        // Only a currently linked project is converted; already pending projects are saved as they
+        // Only a currently linked project is converted; already inherited projects are saved as they
         // are.
-        var pending = project.ForRhinoSaveAs(e.FileName);
-        EmbeddedMetadata.WriteProject(document, pending);
-        LinkService.Instance.RecordProjectSnapshot(pending);
-        RGLinkLog.Write($"Rhino Save As inherited project {project.ProjectId} as pending project {pending.ProjectId}: {e.FileName}");
+        var inherited = project.ForRhinoSaveAs(e.FileName);
+        EmbeddedMetadata.WriteProject(document, inherited);
+        LinkService.Instance.RecordProjectSnapshot(inherited);
+        RGLinkLog.Write($"Rhino Save As inherited project {project.ProjectId} as pending project {inherited.ProjectId}: {e.FileName}");
         LinkService.Instance.NotifyStateChanged();
     });
 
@@ -213,7 +213,7 @@ public sealed class LifecycleIntegration : IDisposable
     private void ObserveGrasshopperDocument(GH_Document document, bool autoOpen)
     {
         // Keep watching even for already-open documents so Grasshopper's
-        // explicit Save As can create a pending counterpart.
+        // explicit Save As can create an inherited counterpart.
         if (_observedGrasshopperDocuments.Add(document)) document.FilePathChanged += GrasshopperFilePathChanged;
         if (!autoOpen || string.IsNullOrWhiteSpace(document.FilePath)) return;
         // Documents we opened from Rhino consume the guard and skip reverse opening, preventing an
@@ -232,10 +232,10 @@ public sealed class LifecycleIntegration : IDisposable
         // A first save from an unsaved document has no old path and is not treated as Save As.
         if (string.IsNullOrWhiteSpace(e.OldFilePath) || string.IsNullOrWhiteSpace(e.NewFilePath) || PathResolver.Equal(e.OldFilePath, e.NewFilePath)) return;
         if (!EmbeddedMetadata.TryReadReference(e.Document, out var reference) || reference!.State != PairState.Linked) return;
-        var pending = reference.ForGrasshopperSaveAs(e.NewFilePath);
-        EmbeddedMetadata.WriteReference(e.Document, pending);
+        var inherited = reference.ForGrasshopperSaveAs(e.NewFilePath);
+        EmbeddedMetadata.WriteReference(e.Document, inherited);
         RhinoApp.WriteLine("[RGLink] Grasshopper Save As inherited the link as pending; relink it explicitly from Rhino.");
-        RGLinkLog.Write($"Grasshopper Save As inherited endpoint {reference.EndpointId} as pending endpoint {pending.EndpointId}: {e.NewFilePath}");
+        RGLinkLog.Write($"Grasshopper Save As inherited endpoint {reference.EndpointId} as pending endpoint {inherited.EndpointId}: {e.NewFilePath}");
     });
 
     private void AutoOpenGrasshopper(RhinoDoc document)
