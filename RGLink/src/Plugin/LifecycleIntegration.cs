@@ -105,7 +105,7 @@ public sealed class LifecycleIntegration : IDisposable
         _grasshopperHooked = true;
         // Documents already loaded before hooking are treated like newly added ones, including
         // auto-open.
-        foreach (var document in server.OfType<GH_Document>().ToArray()) ObserveGrasshopperDocument(document, autoOpen: true);
+        foreach (var document in server.ToArray()) ObserveGrasshopperDocument(document, autoOpen: true);
         RGLinkLog.Write("Grasshopper document hooks installed.");
     }
 

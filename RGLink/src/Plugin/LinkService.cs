@@ -452,7 +452,7 @@ namespace RGLink.Plugin
         /// </summary>
         void RemoveEndpointFromOpenFormerOwner(GrasshopperLinkReference existing)
         {
-            var document = RhinoDoc.OpenDocuments().OfType<RhinoDoc>()
+            var document = RhinoDoc.OpenDocuments()
                 .FirstOrDefault(candidate => EmbeddedMetadata.TryReadProject(candidate, out var project) && project.ProjectId == existing.ProjectId);
             if (document is null || !EmbeddedMetadata.TryReadProject(document, out var formerProject)) return;
             // Stops when the endpoint was already removed, so no write happens twice.
