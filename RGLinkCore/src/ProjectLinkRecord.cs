@@ -197,9 +197,8 @@ public sealed record ProjectLinkRecord(
 
     private ProjectLinkRecord ReplaceEndpoint(GrasshopperEndpointRecord replacement)
     {
-        var now = DateTimeOffset.UtcNow;
         // Replaces by id and keeps the endpoint order.
-        return this with { Endpoints = Endpoints.Select(endpoint => endpoint.EndpointId == replacement.EndpointId ? replacement : endpoint).ToArray(), ModifiedUtc = now };
+        return this with { Endpoints = Endpoints.Select(endpoint => endpoint.EndpointId == replacement.EndpointId ? replacement : endpoint).ToArray(), ModifiedUtc = DateTimeOffset.UtcNow };
     }
 
     private static void ValidateRhino(string path)

@@ -14,13 +14,9 @@ namespace RGLink.Plugin
     {
         public static LinkService Instance { get; } = new();
 
-        public LinkService()
-        {
-        }
-
         internal void NotifyStateChanged() => StateChanged?.Invoke(this, EventArgs.Empty);
 
-        readonly ProjectLinkCache _cache = new(null);
+        readonly ProjectLinkCache _cache = new();
         internal LifecycleIntegration Lifecycle { get; } = new();
 
         public event EventHandler? StateChanged;
@@ -42,8 +38,7 @@ namespace RGLink.Plugin
             var doc = RequireSavedActiveRhino();
             if (doc is null) return false;
             var dialog = CreateGrasshopperPicker("Add Grasshopper definitions", true);
-            var result = dialog.ShowDialog(Application.Instance.MainForm);
-            if (result != DialogResult.Ok) return false;
+            if (dialog.ShowDialog(Application.Instance.MainForm) != DialogResult.Ok) return false;
             var batch = AddEndpoints(
                 doc,
                 dialog.Filenames,
@@ -147,8 +142,7 @@ namespace RGLink.Plugin
             var dialog = CreateGrasshopperPicker(
                 "Relink Grasshopper definition",
                 false);
-            var result = dialog.ShowDialog(Application.Instance.MainForm);
-            if (result != DialogResult.Ok)
+            if (dialog.ShowDialog(Application.Instance.MainForm) != DialogResult.Ok)
                 return false;
             return RelinkEndpoint(
                 doc,
@@ -168,8 +162,7 @@ namespace RGLink.Plugin
             var dialog = CreateGrasshopperPicker(
                 "Locate Grasshopper definition",
                 false);
-            var result = dialog.ShowDialog(Application.Instance.MainForm);
-            if (result != DialogResult.Ok)
+            if (dialog.ShowDialog(Application.Instance.MainForm) != DialogResult.Ok)
                 return false;
 
             // Opening runs only after a successful relink, and its result decides the return
@@ -465,15 +458,14 @@ namespace RGLink.Plugin
 
         static bool ConfirmOwnershipReassignment(OwnershipConflict conflict)
         {
-            var result = MessageBox.Show(
+            return MessageBox.Show(
                 $"This Grasshopper definition is already owned by:\n{conflict.ExistingRhinoPath}\n\n" +
                 $"Reassign it to:\n{conflict.RequestedRhinoPath}?\n\n" +
                 "The previous link will no longer own this definition.",
                 "RGLink — Confirm Reassignment",
                 MessageBoxButtons.YesNo,
                 MessageBoxType.Warning,
-                MessageBoxDefaultButton.Default);
-            return result == DialogResult.Yes;
+                MessageBoxDefaultButton.Default) == DialogResult.Yes;
         }
 
         /// <summary>
