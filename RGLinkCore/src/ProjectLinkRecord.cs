@@ -109,7 +109,7 @@ public sealed record ProjectLinkRecord(
     /// together; without an owner path (an unsaved model) the stored absolute path is used.
     /// </summary>
     public IReadOnlyList<ResolvedGrasshopperEndpoint> ResolveEndpoints(string? rhinoOwnerPath)
-        => Endpoints.Select(endpoint => new ResolvedGrasshopperEndpoint(endpoint.EndpointId, string.IsNullOrWhiteSpace(rhinoOwnerPath) ? endpoint.GrasshopperPath : PathResolver.Resolve(rhinoOwnerPath, endpoint.GrasshopperRelativePath), endpoint.DisplayName, endpoint.State)).ToArray();
+        => Endpoints.Select(endpoint => Resolve(endpoint, rhinoOwnerPath)).ToArray();
 
     /// <summary>
     /// Missing and inherited endpoints are skipped; only confirmed links open automatically.
@@ -117,7 +117,7 @@ public sealed record ProjectLinkRecord(
     public IReadOnlyList<ResolvedGrasshopperEndpoint> GetAutoOpenEndpoints(string? rhinoOwnerPath)
         => Endpoints
             .Where(endpoint => endpoint.AutoOpen && endpoint.State == PairState.Linked)
-            .Select(endpoint => new ResolvedGrasshopperEndpoint(endpoint.EndpointId, string.IsNullOrWhiteSpace(rhinoOwnerPath) ? endpoint.GrasshopperPath : PathResolver.Resolve(rhinoOwnerPath, endpoint.GrasshopperRelativePath), endpoint.DisplayName, endpoint.State))
+            .Select(endpoint => Resolve(endpoint, rhinoOwnerPath))
             .ToArray();
 
     /// <summary>
@@ -194,6 +194,9 @@ public sealed record ProjectLinkRecord(
     /// </summary>
     private GrasshopperEndpointRecord RequireEndpoint(Guid endpointId)
         => Endpoints.FirstOrDefault(endpoint => endpoint.EndpointId == endpointId) ?? throw new KeyNotFoundException($"Endpoint '{endpointId}' is not part of project '{ProjectId}'.");
+
+    private static ResolvedGrasshopperEndpoint Resolve(GrasshopperEndpointRecord endpoint, string? rhinoOwnerPath)
+        => new(endpoint.EndpointId, string.IsNullOrWhiteSpace(rhinoOwnerPath) ? endpoint.GrasshopperPath : PathResolver.Resolve(rhinoOwnerPath, endpoint.GrasshopperRelativePath), endpoint.DisplayName, endpoint.State);
 
     private ProjectLinkRecord ReplaceEndpoint(GrasshopperEndpointRecord replacement)
     {
